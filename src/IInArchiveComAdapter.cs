@@ -55,6 +55,18 @@ partial interface IInArchiveComAdapter : SharpSevenZip.IInArchive
         }
         return __retVal;
     }
+
+    /// <summary>
+    /// Builds the reader's method table: IUnknown's three slots, then Close and Extract.
+    /// </summary>
+    internal static unsafe void** CreateManagedVirtualFunctionTable()
+    {
+        void** vtable = (void**)RuntimeHelpers.AllocateTypeAssociatedMemory(typeof(IInArchiveComAdapter), sizeof(void*) * 5);
+        ComWrappers.GetIUnknownImpl(out *(IntPtr*)&vtable[0], out *(IntPtr*)&vtable[1], out *(IntPtr*)&vtable[2]);
+        vtable[3] = (delegate* unmanaged[MemberFunction]<ComWrappers.ComInterfaceDispatch*, int>)&ABI_Close;
+        vtable[4] = (delegate* unmanaged[MemberFunction]<ComWrappers.ComInterfaceDispatch*, uint*, uint, int, void*, int>)&ABI_Extract;
+        return vtable;
+    }
 }
 
 /// <summary>

@@ -47,6 +47,19 @@ partial interface IOutArchiveComAdapter : SharpSevenZip.IOutArchive
         }
         return __retVal;
     }
+
+    /// <summary>
+    /// Builds the writer's method table: IUnknown's three slots, then UpdateItems and
+    /// GetFileTimeType.
+    /// </summary>
+    internal static unsafe void** CreateManagedVirtualFunctionTable()
+    {
+        void** vtable = (void**)RuntimeHelpers.AllocateTypeAssociatedMemory(typeof(IOutArchiveComAdapter), sizeof(void*) * 5);
+        ComWrappers.GetIUnknownImpl(out *(IntPtr*)&vtable[0], out *(IntPtr*)&vtable[1], out *(IntPtr*)&vtable[2]);
+        vtable[3] = (delegate* unmanaged[MemberFunction]<ComWrappers.ComInterfaceDispatch*, void*, uint, void*, int>)&ABI_UpdateItems;
+        vtable[4] = (delegate* unmanaged[MemberFunction]<ComWrappers.ComInterfaceDispatch*, IntPtr, int>)&ABI_GetFileTimeType;
+        return vtable;
+    }
 }
 
 /// <summary>
@@ -62,7 +75,7 @@ class SequentialOutStreamVtable : IIUnknownInterfaceType
         {
             if (_vtable == null)
             {
-                _vtable = SequentialOutStreamComAdapter.CreateManagedVirtualFunctionTable();
+                _vtable = IOutStreamComAdapter.CreateManagedVirtualFunctionTable();
             }
             return _vtable;
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Runtime.InteropServices.Marshalling;
@@ -64,6 +65,19 @@ interface IOutStreamComAdapter : SharpSevenZip.IOutStream
             __retVal = global::System.Runtime.InteropServices.Marshalling.ExceptionAsHResultMarshaller<int>.ConvertToUnmanaged(__exception);
         }
         return __retVal;
+    }
+
+    /// <summary>
+    /// Builds the stream's method table: IUnknown's three slots, then Write, Seek and SetSize.
+    /// </summary>
+    internal static unsafe void** CreateManagedVirtualFunctionTable()
+    {
+        void** vtable = (void**)RuntimeHelpers.AllocateTypeAssociatedMemory(typeof(IOutStreamComAdapter), sizeof(void*) * 6);
+        ComWrappers.GetIUnknownImpl(out *(IntPtr*)&vtable[0], out *(IntPtr*)&vtable[1], out *(IntPtr*)&vtable[2]);
+        vtable[3] = (delegate* unmanaged[MemberFunction]<ComWrappers.ComInterfaceDispatch*, IntPtr, uint, IntPtr, int>)&ABI_Write;
+        vtable[4] = (delegate* unmanaged[MemberFunction]<ComWrappers.ComInterfaceDispatch*, long, global::System.IO.SeekOrigin, IntPtr, int>)&ABI_Seek;
+        vtable[5] = (delegate* unmanaged[MemberFunction]<ComWrappers.ComInterfaceDispatch*, ulong, int>)&ABI_SetSize;
+        return vtable;
     }
 }
 
