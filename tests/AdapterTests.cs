@@ -199,5 +199,9 @@ public unsafe class AdapterTests
         }
         Guid streamIid = StrategyBasedComWrappers.DefaultIUnknownInterfaceDetailsStrategy.GetIUnknownDerivedDetails(typeof(IOutStream).TypeHandle).Iid;
         Assert.Equal(unchecked((int)0x80004002), Marshal.QueryInterface((IntPtr)native, in streamIid, out IntPtr _));
+
+        void* nativeStream = ComInterfaceMarshaller<IOutStream>.ConvertToUnmanaged(new TestStream());
+        Guid sequentialOutStreamIid = new Guid("23170F69-40C1-278A-0000-000300020000");
+        Assert.Equal(0, Marshal.QueryInterface((IntPtr)nativeStream, in sequentialOutStreamIid, out IntPtr _));
     }
 }
