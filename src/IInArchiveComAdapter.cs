@@ -33,7 +33,7 @@ partial interface IInArchiveComAdapter : SharpSevenZip.IInArchive
         uint[] __indexes_managed = default;
         global::SharpSevenZip.IArchiveExtractCallback __extractCallback_managed = default;
         int __retVal = default;
-        int __indexes_native_numElements = default(int);
+        int __indexes_native_numElements;
         // Skips zero-initialising the element count, which is always set before use inside the
         // try.
         Unsafe.SkipInit(out __indexes_native_numElements);
